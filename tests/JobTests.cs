@@ -68,7 +68,7 @@ static class Harness
         probe.Stop();
         string ini = Path.Combine(Program.Home, "tallavex.ini");
         string saved = File.Exists(ini) ? File.ReadAllText(ini) : null;
-        File.WriteAllText(ini, "[tallavex]\nActivateUrl=http://127.0.0.1:" + port + "/activate\n");
+        File.WriteAllText(ini, "ActivateUrl=http://127.0.0.1:" + port + "/activate\n");
         HttpListener server = new HttpListener();
         try
         {
