@@ -97,12 +97,14 @@ static class Harness
         }
     }
 
-    // Shows the form and runs its message loop until the condition holds or 10 s pass.
-    public static void Pump(Form f, Func<bool> done)
+    // Shows the form and runs its message loop until the condition holds or 10 s pass; says
+    // whether it held.
+    public static bool Pump(Form f, Func<bool> done)
     {
         if (!f.Visible) f.Show();
         DateTime end = DateTime.Now.AddSeconds(10);
         while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+        return done();
     }
 
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control
@@ -170,8 +172,7 @@ public class JobTests
             using (ProgressForm f = new ProgressForm(dir, Path.Combine(dir, "out.mp4")))
             {
                 const string text = "Frame 45 of 180 (25%) - about 2:05 left";
-                Harness.Pump(f, () => Harness.Find<Label>(f, l => l.Text == text) != null);
-                Assert.NotNull(Harness.Find<Label>(f, l => l.Text == text));
+                Assert.True(Harness.Pump(f, () => Harness.Find<Label>(f, l => l.Text == text) != null));
                 Harness.Find<Button>(f, b => b.Text == "Stop").PerformClick();
                 Assert.Equal("stop", File.ReadAllText(Path.Combine(dir, "STOP")));
             }

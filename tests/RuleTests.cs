@@ -41,8 +41,7 @@ public class RuleTests
             File.WriteAllText(Path.Combine(dir, "encode.log"), log);
             using (ProgressForm f = new ProgressForm(dir, Path.Combine(dir, "out.mp4")))
             {
-                Harness.Pump(f, () => Harness.Find<Label>(f, l => l.Text.StartsWith(text)) != null);
-                Assert.NotNull(Harness.Find<Label>(f, l => l.Text.StartsWith(text)));
+                Assert.True(Harness.Pump(f, () => Harness.Find<Label>(f, l => l.Text.StartsWith(text)) != null));
                 Assert.Equal(open, Harness.Find<Button>(f, b => b.Text == "Open video").Visible);
                 Assert.False(Harness.Find<Button>(f, b => b.Text == "Stop").Enabled);
                 Timer t = (Timer)typeof(ProgressForm).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
