@@ -82,9 +82,8 @@ static class Encoder
                     using (SolidBrush field = new SolidBrush(Color.FromArgb(185, 255, 255, 255)))
                         g.FillPath(field, p);
                 }
-                if (logo != null)
+                if (logo != null) using (ImageAttributes ia = new ImageAttributes())
                 {
-                    ImageAttributes ia = new ImageAttributes();
                     ColorMatrix cm = new ColorMatrix();
                     cm.Matrix33 = 0.92f;   // keeps the art's own transparency, adds 8%
                     ia.SetColorMatrix(cm);

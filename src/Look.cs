@@ -19,6 +19,8 @@ static class Look
             Location = new Point(14, 12), Size = new Size(188, 52) });
         if (prog != null) p.Controls.Add(new PictureBox { Image = prog, SizeMode = PictureBoxSizeMode.Zoom,
             Location = new Point(width - 70, 10), Size = new Size(56, 56) });
+        // A PictureBox does not dispose its image, so the header frees both logos and their files.
+        p.Disposed += delegate { if (co != null) co.Dispose(); if (prog != null) prog.Dispose(); };
         p.Controls.Add(new Label { Text = "tallaVex", Font = new Font("Segoe UI", 15, FontStyle.Bold),
             ForeColor = Text, AutoSize = false, TextAlign = ContentAlignment.MiddleRight,
             Location = new Point(210, 22), Size = new Size(width - 290, 32) });
