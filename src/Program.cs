@@ -29,7 +29,7 @@ static class Program
                         msg == null ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                 return msg == null ? 0 : 1;
             }
-            Application.Run(new LicenseForm());
+            using (LicenseForm f = new LicenseForm()) f.ShowDialog();
             return 0;
         }
         catch (Exception ex)

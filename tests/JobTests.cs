@@ -205,6 +205,25 @@ public class JobTests
     }
 
     [Fact]
+    public void NoCommandOpensTheRegistrationWindowAndCloseEndsIt()
+    {
+        Harness.Unregister();
+        int clicks = 0;
+        using (System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 200 })
+        {
+            // Clicks Close once; a window still open on a later tick is closed so the test ends.
+            t.Tick += delegate {
+                LicenseForm f = Application.OpenForms.OfType<LicenseForm>().FirstOrDefault();
+                if (f != null && clicks++ == 0) Harness.Find<Button>(f, b => b.Text == "Close").PerformClick();
+                else if (f != null) f.Close();
+            };
+            t.Start();
+            Assert.Equal(0, Harness.Main());
+        }
+        Assert.Equal(1, clicks);
+    }
+
+    [Fact]
     public void RegisterWithAnEmptyCodeAsksForTheCode()
     {
         Harness.Unregister();
