@@ -214,8 +214,9 @@ public class JobTests
             // Clicks Close once; a window still open on a later tick is closed so the test ends.
             t.Tick += delegate {
                 LicenseForm f = Application.OpenForms.OfType<LicenseForm>().FirstOrDefault();
-                if (f != null && clicks++ == 0) Harness.Find<Button>(f, b => b.Text == "Close").PerformClick();
-                else if (f != null) f.Close();
+                if (f == null) return;
+                if (clicks++ == 0) Harness.Find<Button>(f, b => b.Text == "Close").PerformClick();
+                else f.Close();
             };
             t.Start();
             Assert.Equal(0, Harness.Main());
