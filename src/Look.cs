@@ -37,7 +37,7 @@ static class Look
     public static void Buy()
     {
         // UseShellExecute is required so the URL opens in the default browser.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.vendor.example/buy-tallavex") { UseShellExecute = true }); } catch { }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Lic.BuyUrl) { UseShellExecute = true }); } catch { }
     }
 
     public static void Help()
