@@ -120,19 +120,19 @@ static class Encoder
         {
             // the watermark as a second input: raw BGRA, looped forever,
             // hence 'shortest'
-            string logoPath = Path.Combine(frames, "watermark.bgra");
-            int lw, lh;
-            using (Bitmap logo = Watermark(w))
+            string tilePath = Path.Combine(frames, "watermark.bgra");
+            int tw, th;
+            using (Bitmap tile = Watermark(w))
             {
-                lw = logo.Width; lh = logo.Height;
-                BitmapData d = logo.LockBits(new Rectangle(0, 0, lw, lh), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                byte[] px = new byte[lw * lh * 4];
-                for (int row = 0; row < lh; row++)
-                    Marshal.Copy(IntPtr.Add(d.Scan0, row * d.Stride), px, row * lw * 4, lw * 4);
-                logo.UnlockBits(d);
-                File.WriteAllBytes(logoPath, px);
+                tw = tile.Width; th = tile.Height;
+                BitmapData d = tile.LockBits(new Rectangle(0, 0, tw, th), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                byte[] px = new byte[tw * th * 4];
+                for (int row = 0; row < th; row++)
+                    Marshal.Copy(IntPtr.Add(d.Scan0, row * d.Stride), px, row * tw * 4, tw * 4);
+                tile.UnlockBits(d);
+                File.WriteAllBytes(tilePath, px);
             }
-            args.AddRange(new[] { "-f", "rawvideo", "-pix_fmt", "bgra", "-s", lw + "x" + lh, "-i", logoPath });
+            args.AddRange(new[] { "-f", "rawvideo", "-pix_fmt", "bgra", "-s", tw + "x" + th, "-i", tilePath });
             string dx = (w * 0.18).ToString("0");
             string dy = (h * 0.24).ToString("0");
             fc = vf + ";[1]loop=loop=-1:size=1:start=0[wm]" +
